@@ -13,6 +13,18 @@ public sealed record AddressStructureSample(
     int Radius,
     IReadOnlyList<MemoryCell> Cells);
 
+public sealed record MemoryCell(
+    int Offset,
+    int Signed,
+    uint Unsigned,
+    bool PlausiblePointer);
+
+public sealed record PointerSourceMatch(
+    uint Address,
+    uint Value,
+    uint Target,
+    int Delta);
+
 public sealed record MemoryRangeSnapshot(
     byte[] Bytes,
     int ReadableBytes,
