@@ -117,7 +117,7 @@ public sealed class ProcessMemoryScanner
                                 bytes[i + 3] == pattern[3])
                             {
                                 state.Addresses.Add(
-                                    (uint)((nuint)absoluteAddress +
+                                    (uint)(absoluteAddress +
                                            (nuint)i));
                             }
 
@@ -131,7 +131,7 @@ public sealed class ProcessMemoryScanner
                 }
             }
 
-            address = (nuint)nextAddress;
+            address = nextAddress;
         }
 
         // This is also true when exactly maximumCandidates hits exist, even if the scan had
@@ -305,7 +305,7 @@ public sealed class ProcessMemoryScanner
             int chunk = Math.Min(64 * 1024, size - offset);
 
             if (_reader.TryReadBytes(
-                    (uint)((int)start + offset),
+                    start + (uint)offset,
                     chunk,
                     out byte[] data))
             {
@@ -432,7 +432,7 @@ public sealed class ProcessMemoryScanner
 
                                 matches.Add(
                                     new PointerSourceMatch(
-                                        (uint)((nuint)absoluteAddress +
+                                        (uint)(absoluteAddress +
                                                (nuint)i),
                                         value,
                                         target,
@@ -450,7 +450,7 @@ public sealed class ProcessMemoryScanner
                 }
             }
 
-            address = (nuint)nextAddress;
+            address = nextAddress;
         }
 
         return matches;

@@ -60,10 +60,7 @@ sealed class UserProfileStore
         foreach (JsonProperty property in root.EnumerateObject())
             if (property.Name.Equals("Settings",
                 StringComparison.OrdinalIgnoreCase))
-            {
-                JsonElement settings = property.Value;
-                return settings.GetRawText();
-            }
+                return property.Value.GetRawText();
         return "{}";
     }
     public UserProfile Load(string name)
