@@ -5,7 +5,7 @@ namespace NeoSteamBot.Core;
 
 public sealed class BotSettings
 {
-    internal const int CurrentSchemaVersion = 7;
+    public const int CurrentSchemaVersion = 7;
 
     public int SchemaVersion { get; set; } = CurrentSchemaVersion;
     public string ActiveActionProfile { get; set; } = "Default";

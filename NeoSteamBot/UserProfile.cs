@@ -81,7 +81,7 @@ sealed class UserProfileStore
             File.ReadAllText(PathFor(name)));
         int schema = SettingsStore.ReadSchemaVersion(SettingsJson(documentRoot.RootElement));
         // Older settings are backed up before being migrated in memory.
-        if (schema < 7)
+        if (schema < BotSettings.CurrentSchemaVersion)
             SettingsStore.PreserveMigrationBackup(PathFor(name), schema);
         SettingsStore.MigrateLegacySettings(profile.Settings, schema);
         // Tab values of 3 or more from schema 1 are reset to the first tab.
@@ -120,7 +120,7 @@ sealed class UserProfileStore
             using JsonDocument documentRoot = JsonDocument.Parse(File.ReadAllText(path));
             int schema = SettingsStore.ReadSchemaVersion(
                 SettingsJson(documentRoot.RootElement));
-            if (schema < 7)
+            if (schema < BotSettings.CurrentSchemaVersion)
                 SettingsStore.PreserveMigrationBackup(path, schema);
         }
         profile.Schema = 2;
